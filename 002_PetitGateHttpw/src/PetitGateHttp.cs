@@ -177,6 +177,7 @@ namespace PetitGateHttpw
                     }
                     break;
                 case "STORE2":
+                case "QUEUE2":
                 case "webui":
                 case "app":
                     serviceContextPathProcess.Dispatch(dirs, ref context);

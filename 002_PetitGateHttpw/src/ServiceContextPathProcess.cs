@@ -28,6 +28,9 @@ namespace PetitGateHttpw
                 case "STORE2":
                     StoreContextProcess.ProcessStore(Control, Configs, parts, ref VStore, ref context);
                     break;
+                case "QUEUE2":
+                    Services.QueueContextProcess.ProcessStore(Control, Configs, parts, ref context);
+                    break;
                 case "webui":
                     WebuiContextProcess.ProcessWebui(Control, Configs, parts, ref context);
                     break;

@@ -50,7 +50,7 @@ namespace PetitGateHttpw.Services
 
                 ServiceQueue[queuename].AddQueue(qparam);
 
-                ResponseCreator.MakeMessage(HttpStatusCode.OK, string.Format("data was queued in FIFO name {0}." , queuename), ref context);
+                ResponseCreator.MakeMessage((int)HttpStatusCode.OK, string.Format("data was queued in FIFO name {0}." , queuename), ref context);
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace PetitGateHttpw.Services
         {
             if (ServiceQueue.ContainsKey(queuename) == false)
             {
-                ResponseCreator.MakeMessage(HttpStatusCode.NotFound, string.Format("FIFO name {0} was not found." , queuename), ref context);
+                ResponseCreator.MakeMessage((int)HttpStatusCode.NotFound, string.Format("FIFO name {0} was not found." , queuename), ref context);
                 return;
             }
 
