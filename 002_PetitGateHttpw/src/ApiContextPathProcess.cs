@@ -15,6 +15,7 @@ namespace PetitGateHttpw
         private Config Configs;
         private Dictionary<int, Dictionary<string, Dictionary<string, bool>>> VoiceParams;
         private Dictionary<int, RequestParam2> AvatorParams;
+        private static DataContractJsonSerializerSettings JsonSettings = new DataContractJsonSerializerSettings() { UseSimpleDictionaryFormat = true };
 
         public ApiContextPathProcess(ref WCFClient control, ref Config config, ref Dictionary<int, Dictionary<string, Dictionary<string, bool>>> voiceParamsGetMethod, ref Dictionary<int, RequestParam2> avatorParamsGetMethod)
         {
@@ -38,9 +39,18 @@ namespace PetitGateHttpw
                 ResponseCreator.Make501NotImplementMessage(ref context);
                 return;
             }
+            // Each route takes a fixed count of segments, AVATOR2 one or two, and GET PLAY2, PLAYASYNC2
+            // and SAVE2 at least one text after the cid.
+            int length = parts[0] == "VERSION" ? 1 : (parts[0] == "EFFECT" || parts[0] == "EMOTION") ? 4 : 2;
+            bool textsFollow = takesPost && !post;
+            if (!(parts[0] == "AVATOR2" && parts.Length == 1) && (textsFollow ? parts.Length < 3 : parts.Length != length))
+            {
+                ResponseCreator.Make404NotFoundMessage(ref context);
+                return;
+            }
             try
             {
-                if (parts[0] == "VERSION" && parts.Length == 1)
+                if (parts[0] == "VERSION")
                 {
                     MakeJsonBody(new VersionParam() { version = Assembly.GetExecutingAssembly().GetName().Version.ToString() }, ref context);
                     return;
@@ -50,7 +60,7 @@ namespace PetitGateHttpw
                     MakeJsonBody(Control.AvatorList().ToDictionary(v => v.Key.ToString(), v => v.Value), ref context);
                     return;
                 }
-                if (parts[0] == "CID" && parts.Length == 2)
+                if (parts[0] == "CID")
                 {
                     KeyValuePair<int, string> avator = Control.AvatorList().FirstOrDefault(v => v.Value == parts[1]);
                     if (avator.Value == null)
@@ -62,11 +72,8 @@ namespace PetitGateHttpw
                     return;
                 }
 
-                // Every other route takes a cid, and a fixed count of segments unless texts follow it.
                 int cid;
-                int length = (parts[0] == "EFFECT" || parts[0] == "EMOTION") ? 4 : 2;
-                bool textsFollow = takesPost && !post;
-                if (parts.Length < 2 || !int.TryParse(parts[1], out cid) || (textsFollow ? parts.Length < 3 : parts.Length != length) || parts[0] == "VERSION" || parts[0] == "CID")
+                if (!int.TryParse(parts[1], out cid))
                 {
                     ResponseCreator.Make404NotFoundMessage(ref context);
                     return;
@@ -150,7 +157,7 @@ namespace PetitGateHttpw
                     }
                     finally
                     {
-                        if (File.Exists(filepath)) { File.Delete(filepath); }
+                        File.Delete(filepath);
                     }
                     break;
             }
@@ -160,9 +167,7 @@ namespace PetitGateHttpw
         {
             using (var stream = context.Request.InputStream)
             {
-                var settings = new DataContractJsonSerializerSettings();
-                settings.UseSimpleDictionaryFormat = true;
-                return (RequestParam2)new DataContractJsonSerializer(typeof(RequestParam2), settings).ReadObject(stream);
+                return (RequestParam2)new DataContractJsonSerializer(typeof(RequestParam2), JsonSettings).ReadObject(stream);
             }
         }
 
@@ -201,9 +206,7 @@ namespace PetitGateHttpw
         {
             context.Response.StatusCode = 200;
             context.Response.ContentType = "application/json";
-            var settings = new DataContractJsonSerializerSettings();
-            settings.UseSimpleDictionaryFormat = true;
-            new DataContractJsonSerializer(typeof(T), settings).WriteObject(context.Response.OutputStream, result);
+            new DataContractJsonSerializer(typeof(T), JsonSettings).WriteObject(context.Response.OutputStream, result);
             context.Response.Close();
         }
     }

@@ -31,9 +31,10 @@ namespace PetitGateHttpw
 
             ListenUrl = (string)root.Element("ListenUrl");
             ListenHost = new Uri(ListenUrl).Authority;
-            WorkDirectory = Path.GetFullPath(Path.Combine(baseDirectory, (string)root.Element("WorkDirectory")));
-            DocRootDirectory = Path.GetFullPath(Path.Combine(baseDirectory, (string)root.Element("DocRootDirectory")));
-            WebuiRootDirectory = Path.GetFullPath(Path.Combine(baseDirectory, (string)root.Element("WebuiRootDirectory")));
+            Func<string, string> folder = name => Path.GetFullPath(Path.Combine(baseDirectory, (string)root.Element(name)));
+            WorkDirectory = folder("WorkDirectory");
+            DocRootDirectory = folder("DocRootDirectory");
+            WebuiRootDirectory = folder("WebuiRootDirectory");
             MimeTypes = root.Element("MimeTypes").Elements("MimeType").ToDictionary(e => (string)e.Attribute("extension"), e => (string)e.Attribute("type"));
             EnableCORS = (bool)root.Element("EnableCORS");
             AllowOrigin = (string)root.Element("AllowOrigin");

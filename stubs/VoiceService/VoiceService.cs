@@ -20,9 +20,15 @@ namespace PetitGateHttpw.Stubs
             return Voices;
         }
 
-        public Dictionary<string, Dictionary<string, Dictionary<string, decimal>>> GetDefaultParams2(int cid)
+        private static string Voice(int cid)
         {
             if (!Voices.ContainsKey(cid)) { throw new FaultException(string.Format("cid {0} not found.", cid)); }
+            return Voices[cid];
+        }
+
+        public Dictionary<string, Dictionary<string, Dictionary<string, decimal>>> GetDefaultParams2(int cid)
+        {
+            Voice(cid);
             return new Dictionary<string, Dictionary<string, Dictionary<string, decimal>>>()
             {
                 { "effect", new Dictionary<string, Dictionary<string, decimal>>() { { "volume", Range(1.0m, 0.0m, 2.0m, 0.01m) }, { "speed", Range(1.0m, 0.5m, 4.0m, 0.01m) }, { "pitch", Range(1.0m, 0.5m, 2.0m, 0.01m) } } },
@@ -38,35 +44,34 @@ namespace PetitGateHttpw.Stubs
         /// <summary>
         /// 100 ms a character, divided by the "speed" effect (1.0 when not given).
         /// </summary>
-        private static double SpeechTime(int cid, string[] talktexts, Dictionary<string, decimal> effects)
+        private static double SpeechTime(string[] talktexts, Dictionary<string, decimal> effects)
         {
-            if (!Voices.ContainsKey(cid)) { throw new FaultException(string.Format("cid {0} not found.", cid)); }
             decimal speed = (effects != null && effects.ContainsKey("speed")) ? effects["speed"] : 1.0m;
             return 100.0 * talktexts.Sum(t => (t ?? "").Length) / (double)speed;
         }
 
         public double Talk2(int cid, string[] talktexts, Dictionary<string, decimal> effects, Dictionary<string, decimal> emotions)
         {
-            double time = SpeechTime(cid, talktexts, effects);
-            Console.WriteLine("{0} talks ({1} ms): {2}", Voices[cid], time, string.Join(" ", talktexts));
+            double time = SpeechTime(talktexts, effects);
+            Console.WriteLine("{0} talks ({1} ms): {2}", Voice(cid), time, string.Join(" ", talktexts));
             Thread.Sleep((int)time);
             return time;
         }
 
         public void TalkAsync2(int cid, string[] talktexts, Dictionary<string, decimal> effects, Dictionary<string, decimal> emotions)
         {
-            Console.WriteLine("{0} talks ({1} ms): {2}", Voices[cid], SpeechTime(cid, talktexts, effects), string.Join(" ", talktexts));
+            Console.WriteLine("{0} talks ({1} ms): {2}", Voice(cid), SpeechTime(talktexts, effects), string.Join(" ", talktexts));
         }
 
         public void Save2(int cid, string[] talktexts, string filepath, Dictionary<string, decimal> effects, Dictionary<string, decimal> emotions)
         {
             WaveFormat format = new WaveFormat(16000, 16, 1);
-            int samples = (int)(SpeechTime(cid, talktexts, effects) * format.SampleRate / 1000);
+            int samples = (int)(SpeechTime(talktexts, effects) * format.SampleRate / 1000);
             using (WaveFileWriter writer = new WaveFileWriter(filepath, format))
             {
                 writer.Write(new byte[samples * format.BlockAlign], 0, samples * format.BlockAlign);
             }
-            Console.WriteLine("{0} saved {1}: {2}", Voices[cid], filepath, string.Join(" ", talktexts));
+            Console.WriteLine("{0} saved {1}: {2}", Voice(cid), filepath, string.Join(" ", talktexts));
         }
 
         static void Main(string[] args)
