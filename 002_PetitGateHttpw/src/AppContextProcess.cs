@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 
 namespace PetitGateHttpw
@@ -11,6 +12,7 @@ namespace PetitGateHttpw
     {
         private static string[] rangeSplit1 = new string[] { "bytes=", ",", " " };
         private static string[] rangeSplit2 = new string[] { "-" };
+        private static Regex rangeItem = new Regex(@"^[0-9]{0,18}-[0-9]{0,18}$");
 
         private static bool IsInsideDirectory(string fullPath, string baseDirectory)
         {
@@ -60,13 +62,12 @@ namespace PetitGateHttpw
             }
 
             // The outer catch turns an open failure, such as a file held with FileShare.None, into
-            // a 503. It also catches throws from range parsing, but by then headers may already be
-            // set.
+            // a 503.
             try
             {
                 FileInfo fileInfo = new FileInfo(path);
                 FileStream fileStream = null;
-                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.None);
+                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 context.Response.ContentType = config.MimeTypes[Path.GetExtension(contentName)];
 
@@ -93,6 +94,7 @@ namespace PetitGateHttpw
                     context.Response.KeepAlive = false;
                     foreach (string v in (context.Request.Headers.Get("Range")).Split(rangeSplit1, StringSplitOptions.RemoveEmptyEntries))
                     {
+                        if (!rangeItem.IsMatch(v)) { continue; }
                         string[] range_part = new string[] { "", "" };
                         int i = 0;
                         foreach (string w in v.Split(rangeSplit2, StringSplitOptions.None))
@@ -116,7 +118,7 @@ namespace PetitGateHttpw
                         if (range_part[0] != "" && range_part[1] != "")
                         {
                             long value_0 = long.Parse(range_part[0]);
-                            long value_1 = long.Parse(range_part[1]);
+                            long value_1 = Math.Min(long.Parse(range_part[1]), fileInfo.Length - 1);
                             if (value_0 < f_from)
                             {
                                 f_from = value_0;
@@ -128,7 +130,7 @@ namespace PetitGateHttpw
                         }
                         if (range_part[0] == "" && range_part[1] != "")
                         {
-                            long value_0 = fileInfo.Length - long.Parse(range_part[1]);
+                            long value_0 = Math.Max(0, fileInfo.Length - long.Parse(range_part[1]));
                             long value_1 = fileInfo.Length - 1;
                             if (value_0 < f_from)
                             {
@@ -215,8 +217,8 @@ namespace PetitGateHttpw
                 {
                     System.Console.WriteLine("=={0} {1} Exception ProcessApp(): {2}", DateTime.Now, context.Request.RequestTraceIdentifier.ToString(), ex.Message);
                 }
-                // The file is closed before the response, so a client that reconnects at once will
-                // not hit the FileShare.None lock.
+                // The file is closed before the response, so it is released by the time the client
+                // sees the end of the body.
                 fileStream.Close();
                 context.Response.Close();
             }

@@ -115,7 +115,9 @@ namespace PetitGateHttpw
         public void FirstDispatcher(IAsyncResult result)
         {
             System.Net.HttpListener listener = (System.Net.HttpListener)result.AsyncState;
-            System.Net.HttpListenerContext context = listener.EndGetContext(result);
+            System.Net.HttpListenerContext context;
+            try { context = listener.EndGetContext(result); }
+            catch (Exception) when (!listener.IsListening) { return; }
             System.Net.HttpListenerRequest request = context.Request;
             System.Net.HttpListenerResponse response = context.Response;
 
@@ -127,10 +129,9 @@ namespace PetitGateHttpw
             // 次のリクエストを待機する
             listener.BeginGetContext(new AsyncCallback(FirstDispatcher), listener);
             string logHeaders = string.Join("\r\n", request.Headers.AllKeys.Where(h => !string.Equals(h, "Authorization", StringComparison.OrdinalIgnoreCase)).Select(h => h + ": " + request.Headers[h]));
+            lock (XFowarded) { xFwdMsg = MakeAccessHost(ref XFowarded, ref context); }
             Console.WriteLine("**{0} {1} Request [{2}] {3} {4}\n{5}", DateTime.Now, request.RequestTraceIdentifier.ToString(),xFwdMsg,request.HttpMethod, request.RawUrl,logHeaders);
             string[] dirs = Regex.Split(Regex.Replace(request.RawUrl, @"\?.*$", ""), @"/").Where(x => x != "").Select(v => Uri.UnescapeDataString(v)).ToArray();
-
-            xFwdMsg = MakeAccessHost(ref XFowarded, ref context);
 
             //CORS
             if (Cfg.EnableCORS) { EnableCORS(ref context); }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace PetitGateHttpw
@@ -11,14 +12,15 @@ namespace PetitGateHttpw
     {
         private static string[] rangeSplit1 = new string[] { "bytes=", ",", " " };
         private static string[] rangeSplit2 = new string[] { "-" };
+        private static Regex rangeItem = new Regex(@"^[0-9]{0,18}-[0-9]{0,18}$");
 
         private static long SplitMax1 = 2 * 1024 * 1024;
         private static long RangeSplitSize = SplitMax1 * 2;
 
         /// <summary>
-        /// Every error reply goes through here as a JSON object whose message text is inserted
-        /// without escaping, so a quote in it changes the JSON shape. A failure while writing is
-        /// only logged, and the response may then be left open.
+        /// Every error reply goes through here as a JSON object whose message text is escaped
+        /// as a JSON string. A failure while writing is only logged, and the response may then
+        /// be left open.
         /// </summary>
         public static void MakeMessage(int status, string message, ref HttpListenerContext context)
         {
@@ -30,7 +32,7 @@ namespace PetitGateHttpw
 
                 // Doubled braces are format escapes and produce a literal "{" and "}" in the
                 // output.
-                var buffer = enc.GetBytes(string.Format(@"{{""message"" : ""{0}"" }}", message));
+                var buffer = enc.GetBytes(string.Format(@"{{""message"" : ""{0}"" }}", System.Web.HttpUtility.JavaScriptStringEncode(message)));
 
                 context.Response.OutputStream.Write(buffer, 0, buffer.Length);
                 context.Response.Close();
@@ -179,9 +181,9 @@ namespace PetitGateHttpw
 
             try
             {
-                // FileShare.None makes a second concurrent request for the same file fail here and
-                // get a 503 until this one closes the stream.
-                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.None);
+                // FileShare.Read lets concurrent requests read the same file; a file that cannot be
+                // opened, such as one held for writing, gets a 503.
+                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
             }
             catch (Exception)
             {
@@ -206,10 +208,11 @@ namespace PetitGateHttpw
                 // "bytes=0-99, 200-" into the items "0-99" and "200-".
                 foreach (string v in (context.Request.Headers.Get("Range")).Split(rangeSplit1, StringSplitOptions.RemoveEmptyEntries))
                 {
+                    if (!rangeItem.IsMatch(v)) { continue; }
                     string[] range_part = new string[] { "", "" };
                     int i = 0;
-                    // range_part has two slots, so an item holding more than one dash makes the
-                    // index run past the end; the resulting exception is not caught here.
+                    // range_part has two slots; rangeItem has already skipped any item that is not
+                    // digits, one dash and digits, so the index stays inside and Parse cannot throw.
                     foreach (string w in v.Split(rangeSplit2, StringSplitOptions.None))
                     {
                         range_part[i] = w;
@@ -233,7 +236,7 @@ namespace PetitGateHttpw
                     if (range_part[0] != "" && range_part[1] != "")
                     {
                         long value_0 = long.Parse(range_part[0]);
-                        long value_1 = long.Parse(range_part[1]);
+                        long value_1 = Math.Min(long.Parse(range_part[1]), fileInfo.Length - 1);
                         if (value_0 < f_from)
                         {
                             f_from = value_0;
@@ -247,7 +250,7 @@ namespace PetitGateHttpw
                     {
                         // A suffix range "-N" means the last N bytes: for a 1000-byte file, "-100"
                         // gives 900 to 999.
-                        long value_0 = fileInfo.Length - long.Parse(range_part[1]);
+                        long value_0 = Math.Max(0, fileInfo.Length - long.Parse(range_part[1]));
                         long value_1 = fileInfo.Length - 1;
                         if (value_0 < f_from)
                         {
@@ -388,7 +391,7 @@ namespace PetitGateHttpw
 
             try
             {
-                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.None);
+                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
             }
             catch (Exception)
             {
@@ -407,6 +410,7 @@ namespace PetitGateHttpw
                 context.Response.KeepAlive = false;
                 foreach (string v in (context.Request.Headers.Get("Range")).Split(rangeSplit1, StringSplitOptions.RemoveEmptyEntries))
                 {
+                    if (!rangeItem.IsMatch(v)) { continue; }
                     string[] range_part = new string[] { "", "" };
                     int i = 0;
                     foreach (string w in v.Split(rangeSplit2, StringSplitOptions.None))
@@ -430,7 +434,7 @@ namespace PetitGateHttpw
                     if (range_part[0] != "" && range_part[1] != "")
                     {
                         long value_0 = long.Parse(range_part[0]);
-                        long value_1 = long.Parse(range_part[1]);
+                        long value_1 = Math.Min(long.Parse(range_part[1]), fileInfo.Length - 1);
                         if (value_0 < f_from)
                         {
                             f_from = value_0;
@@ -442,7 +446,7 @@ namespace PetitGateHttpw
                     }
                     if (range_part[0] == "" && range_part[1] != "")
                     {
-                        long value_0 = fileInfo.Length - long.Parse(range_part[1]);
+                        long value_0 = Math.Max(0, fileInfo.Length - long.Parse(range_part[1]));
                         long value_1 = fileInfo.Length - 1;
                         if (value_0 < f_from)
                         {
@@ -572,7 +576,7 @@ namespace PetitGateHttpw
 
             try
             {
-                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.None);
+                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
             }
             catch (Exception)
             {
@@ -591,6 +595,7 @@ namespace PetitGateHttpw
                 context.Response.KeepAlive = false;
                 foreach (string v in (context.Request.Headers.Get("Range")).Split(rangeSplit1, StringSplitOptions.RemoveEmptyEntries))
                 {
+                    if (!rangeItem.IsMatch(v)) { continue; }
                     string[] range_part = new string[] { "", "" };
                     int i = 0;
                     foreach (string w in v.Split(rangeSplit2, StringSplitOptions.None))
@@ -614,7 +619,7 @@ namespace PetitGateHttpw
                     if (range_part[0] != "" && range_part[1] != "")
                     {
                         long value_0 = long.Parse(range_part[0]);
-                        long value_1 = long.Parse(range_part[1]);
+                        long value_1 = Math.Min(long.Parse(range_part[1]), fileInfo.Length - 1);
                         if (value_0 < f_from)
                         {
                             f_from = value_0;
@@ -626,7 +631,7 @@ namespace PetitGateHttpw
                     }
                     if (range_part[0] == "" && range_part[1] != "")
                     {
-                        long value_0 = fileInfo.Length - long.Parse(range_part[1]);
+                        long value_0 = Math.Max(0, fileInfo.Length - long.Parse(range_part[1]));
                         long value_1 = fileInfo.Length - 1;
                         if (value_0 < f_from)
                         {

@@ -1,7 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 namespace PetitGateHttpw.Tests
@@ -62,6 +65,23 @@ namespace PetitGateHttpw.Tests
             Assert.Equal("234", gate.Text(range));
             Assert.Equal(HttpStatusCode.NotFound, gate.Send("GET", "app/t/none.txt").StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, gate.Send("GET", "app/t/run.exe").StatusCode);
+
+            // A range past either end is cut to the file, a malformed one gives the whole file and
+            // leaves it readable, and a file being sent can be read by a second client meanwhile (the
+            // first reads only the status line, and its small receive buffer keeps the send going).
+            Assert.Equal("bytes 0-9/10", gate.Send("GET", "app/t/digits.txt", setup: r => r.Headers.Range = new RangeHeaderValue(null, 100)).Content.Headers.GetValues("Content-Range").Single());
+            Assert.Equal("bytes 5-9/10", gate.Send("GET", "app/t/digits.txt", setup: r => r.Headers.Range = new RangeHeaderValue(5, 100)).Content.Headers.GetValues("Content-Range").Single());
+            Assert.Equal("0123456789", gate.Text(gate.Send("GET", "app/t/digits.txt", setup: r => r.Headers.TryAddWithoutValidation("Range", "bytes=1-2-3"))));
+            Assert.Equal("0123456789", gate.Text(gate.Send("GET", "app/t/digits.txt")));
+            File.WriteAllBytes(Path.Combine(docroot, "big.txt"), new byte[16 << 20]);
+            using (TcpClient first = new TcpClient() { ReceiveBufferSize = 4096 })
+            {
+                first.Connect("127.0.0.1", new Uri(gate.Url).Port);
+                byte[] get = Encoding.ASCII.GetBytes("GET /app/t/big.txt HTTP/1.1\r\nHost: " + new Uri(gate.Url).Authority + "\r\nAuthorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(gate.User)) + "\r\n\r\n");
+                first.GetStream().Write(get, 0, get.Length);
+                first.GetStream().Read(new byte[12], 0, 12);
+                Assert.Equal(HttpStatusCode.OK, gate.Send("GET", "app/t/big.txt").StatusCode);
+            }
         }
 
         [Fact]
@@ -73,6 +93,7 @@ namespace PetitGateHttpw.Tests
             var favicon = gate.Send("GET", "favicon.ico");
             Assert.Equal(HttpStatusCode.OK, favicon.StatusCode);
             Assert.Equal("image/x-icon", favicon.Content.Headers.ContentType.MediaType);
+            Assert.Equal(HttpStatusCode.PartialContent, gate.Send("GET", "favicon.ico", setup: r => r.Headers.TryAddWithoutValidation("Range", "bytes=x-")).StatusCode);
         }
 
         [Fact]
