@@ -32,7 +32,7 @@ namespace PetitGateHttpw.Tests
             string configuration = new DirectoryInfo(testDirectory).Parent.Name;
             string root = testDirectory;
             while (!File.Exists(Path.Combine(root, "PetitGateHttpw.slnx"))) { root = Path.GetDirectoryName(root); }
-            GatewayDirectory = Path.Combine(root, "002_PetitGateHttpw", "bin", configuration, "net48");
+            GatewayDirectory = Path.Combine(root, "PetitGateHttpw", "bin", configuration, "net48");
             Start(Path.Combine(root, "stubs", "VoiceService", "bin", configuration, "net48", "VoiceService.exe"), "", root, "listening");
             Url = StartGateway(10);
             LimitedUrl = StartGateway(0);
