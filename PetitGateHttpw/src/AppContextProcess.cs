@@ -178,11 +178,11 @@ namespace PetitGateHttpw
                     writeSize = 64 * 1024;
                 }
                 byte[] buf = new byte[writeSize];
-                long MaxLength = (int)((f_to - f_from) / writeSize);
+                long FullBuffers = (int)((f_to - f_from) / writeSize);
                 // Same split as in ResponseCreator: full buffers first, then the inclusive
-                // remainder. For span 0 to 4194303 with a 64 KiB buffer: MaxLength = 63 and
-                // MateLength = 65536.
-                int MateLength = (int)(((f_to - f_from) - (MaxLength * writeSize)) + 1);
+                // remainder. For span 0 to 4194303 with a 64 KiB buffer: FullBuffers = 63 and
+                // RestLength = 65536.
+                int RestLength = (int)(((f_to - f_from) - (FullBuffers * writeSize)) + 1);
                 int out_len = 0;
                 long out_total = 0;
                 try
@@ -192,7 +192,7 @@ namespace PetitGateHttpw
                         fileStream.Seek(f_from, SeekOrigin.Begin);
                     }
 
-                    for (int i = 0; i < MaxLength; i++)
+                    for (int i = 0; i < FullBuffers; i++)
                     {
                         out_len = fileStream.Read(buf, 0, buf.Length);
                         context.Response.OutputStream.Write(buf, 0, out_len);
@@ -202,7 +202,7 @@ namespace PetitGateHttpw
                             context.Response.OutputStream.Flush();
                         }
                     }
-                    out_len = fileStream.Read(buf, 0, MateLength);
+                    out_len = fileStream.Read(buf, 0, RestLength);
                     if (out_len != 0)
                     {
                         context.Response.OutputStream.Write(buf, 0, out_len);

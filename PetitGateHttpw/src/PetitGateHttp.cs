@@ -26,7 +26,7 @@ namespace PetitGateHttpw
 
         ValueStores valueStore = new ValueStores();
 
-        Dictionary<String, DateTime> XFowarded = new Dictionary<string, DateTime>();
+        Dictionary<String, DateTime> XForwarded = new Dictionary<string, DateTime>();
         TimeSpan PastTime = new TimeSpan(0,5,0);
 
         public PetitGateHttp(string[] args)
@@ -129,7 +129,7 @@ namespace PetitGateHttpw
             // 次のリクエストを待機する
             listener.BeginGetContext(new AsyncCallback(FirstDispatcher), listener);
             string logHeaders = string.Join("\r\n", request.Headers.AllKeys.Where(h => !string.Equals(h, "Authorization", StringComparison.OrdinalIgnoreCase)).Select(h => h + ": " + request.Headers[h]));
-            lock (XFowarded) { xFwdMsg = MakeAccessHost(ref XFowarded, ref context); }
+            lock (XForwarded) { xFwdMsg = MakeAccessHost(ref XForwarded, ref context); }
             Console.WriteLine("**{0} {1} Request [{2}] {3} {4}\n{5}", DateTime.Now, request.RequestTraceIdentifier.ToString(),xFwdMsg,request.HttpMethod, request.RawUrl,logHeaders);
             string[] dirs = Regex.Split(Regex.Replace(request.RawUrl, @"\?.*$", ""), @"/").Where(x => x != "").Select(v => Uri.UnescapeDataString(v)).ToArray();
 
@@ -167,7 +167,7 @@ namespace PetitGateHttpw
                     apiContextPathProcess.Dispatch(dirs, ref context);
                     break;
                 case "SAVE2":
-                    if (XFowarded.Count > Cfg.LimitXForwardedCount)
+                    if (XForwarded.Count > Cfg.LimitXForwardedCount)
                     {
                         //client restriction
                         ResponseCreator.MakeWaveBody(@".\limitedannounce.wav", "limitedannounce.wav", 5000, ref context);
@@ -238,7 +238,7 @@ namespace PetitGateHttpw
             }
             return true;
         }
-        private string MakeAccessHost(ref Dictionary<String, DateTime> XFowarded, ref System.Net.HttpListenerContext context)
+        private string MakeAccessHost(ref Dictionary<String, DateTime> XForwarded, ref System.Net.HttpListenerContext context)
         {
             string ipAddr = "";
             System.Net.HttpListenerResponse response = context.Response;
@@ -256,22 +256,22 @@ namespace PetitGateHttpw
                 ipAddr = request.RemoteEndPoint.Address.ToString();
             }
 
-            if (!XFowarded.ContainsKey(ipAddr))
+            if (!XForwarded.ContainsKey(ipAddr))
             {
-                XFowarded.Add(ipAddr, DateTime.Now);
+                XForwarded.Add(ipAddr, DateTime.Now);
             }
             else
             {
-                XFowarded[ipAddr] = DateTime.Now;
+                XForwarded[ipAddr] = DateTime.Now;
             }
 
-            if (XFowarded.Count > 0)
+            if (XForwarded.Count > 0)
             {
-                foreach (string key in XFowarded.Keys.ToArray())
+                foreach (string key in XForwarded.Keys.ToArray())
                 {
-                    if (DateTime.Now > XFowarded[key] + PastTime)
+                    if (DateTime.Now > XForwarded[key] + PastTime)
                     {
-                        XFowarded.Remove(key);
+                        XForwarded.Remove(key);
                     }
                 }
             }

@@ -302,14 +302,14 @@ namespace PetitGateHttpw
                 writeSize = 64 * 1024;
             }
             byte[] buf = new byte[writeSize];
-            // MaxLength counts the full buffers that come before the final partial read, and
-            // MateLength is the rest. For f_from 0, f_to 99 and a 64 KiB buffer: MaxLength = 99 /
-            // 65536 = 0 and MateLength = 99 - 0 + 1 = 100.
-            long MaxLength = (int)((f_to - f_from) / writeSize);
+            // FullBuffers counts the full buffers that come before the final partial read, and
+            // RestLength is the rest. For f_from 0, f_to 99 and a 64 KiB buffer: FullBuffers = 99 /
+            // 65536 = 0 and RestLength = 99 - 0 + 1 = 100.
+            long FullBuffers = (int)((f_to - f_from) / writeSize);
             // The +1 turns the inclusive difference back into a byte count. When the span is an
-            // exact multiple of writeSize, one buffer is carried by MateLength and never by the
+            // exact multiple of writeSize, one buffer is carried by RestLength and never by the
             // loop.
-            int MateLength = (int)(((f_to - f_from) - (MaxLength * writeSize)) + 1);
+            int RestLength = (int)(((f_to - f_from) - (FullBuffers * writeSize)) + 1);
             try
             {
                 int out_len = 0;
@@ -321,7 +321,7 @@ namespace PetitGateHttpw
                     fileStream.Seek(f_from, SeekOrigin.Begin);
                 }
 
-                for (int i = 0; i < MaxLength; i++)
+                for (int i = 0; i < FullBuffers; i++)
                 {
                     out_len = fileStream.Read(buf, 0, buf.Length);
                     context.Response.OutputStream.Write(buf, 0, out_len);
@@ -331,7 +331,7 @@ namespace PetitGateHttpw
                         context.Response.OutputStream.Flush();
                     }
                 }
-                out_len = fileStream.Read(buf, 0, MateLength);
+                out_len = fileStream.Read(buf, 0, RestLength);
                 if(out_len != 0)
                 {
                     context.Response.OutputStream.Write(buf, 0, out_len);
@@ -494,8 +494,8 @@ namespace PetitGateHttpw
                 writeSize = 64 * 1024;
             }
             byte[] buf = new byte[writeSize];
-            long MaxLength = (int)((f_to - f_from) / writeSize);
-            int MateLength = (int)(((f_to - f_from) - (MaxLength * writeSize)) + 1);
+            long FullBuffers = (int)((f_to - f_from) / writeSize);
+            int RestLength = (int)(((f_to - f_from) - (FullBuffers * writeSize)) + 1);
             try
             {
                 int out_len = 0;
@@ -505,7 +505,7 @@ namespace PetitGateHttpw
                     fileStream.Seek(f_from, SeekOrigin.Begin);
                 }
 
-                for (int i = 0; i < MaxLength; i++)
+                for (int i = 0; i < FullBuffers; i++)
                 {
                     out_len = fileStream.Read(buf, 0, buf.Length);
                     context.Response.OutputStream.Write(buf, 0, out_len);
@@ -515,7 +515,7 @@ namespace PetitGateHttpw
                         context.Response.OutputStream.Flush();
                     }
                 }
-                out_len = fileStream.Read(buf, 0, MateLength);
+                out_len = fileStream.Read(buf, 0, RestLength);
                 if (out_len != 0)
                 {
                     context.Response.OutputStream.Write(buf, 0, out_len);
@@ -679,8 +679,8 @@ namespace PetitGateHttpw
                 writeSize = 64 * 1024;
             }
             byte[] buf = new byte[writeSize];
-            long MaxLength = (int)((f_to - f_from) / writeSize);
-            int MateLength = (int)(((f_to - f_from) - (MaxLength * writeSize)) + 1);
+            long FullBuffers = (int)((f_to - f_from) / writeSize);
+            int RestLength = (int)(((f_to - f_from) - (FullBuffers * writeSize)) + 1);
             try
             {
                 int out_len = 0;
@@ -690,7 +690,7 @@ namespace PetitGateHttpw
                     fileStream.Seek(f_from, SeekOrigin.Begin);
                 }
 
-                for (int i = 0; i < MaxLength; i++)
+                for (int i = 0; i < FullBuffers; i++)
                 {
                     out_len = fileStream.Read(buf, 0, buf.Length);
                     context.Response.OutputStream.Write(buf, 0, out_len);
@@ -700,7 +700,7 @@ namespace PetitGateHttpw
                         context.Response.OutputStream.Flush();
                     }
                 }
-                out_len = fileStream.Read(buf, 0, MateLength);
+                out_len = fileStream.Read(buf, 0, RestLength);
                 if (out_len != 0)
                 {
                     context.Response.OutputStream.Write(buf, 0, out_len);

@@ -29,7 +29,7 @@ namespace PetitGateHttpw
                     StoreContextProcess.ProcessStore(Control, Configs, parts, ref VStore, ref context);
                     break;
                 case "QUEUE2":
-                    Services.QueueContextProcess.ProcessStore(Control, Configs, parts, ref context);
+                    Services.QueueContextProcess.ProcessQueue(Control, Configs, parts, ref context);
                     break;
                 case "webui":
                     WebuiContextProcess.ProcessWebui(Control, Configs, parts, ref context);

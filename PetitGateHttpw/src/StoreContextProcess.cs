@@ -24,8 +24,8 @@ namespace PetitGateHttpw
             }
             if (context.Request.HttpMethod == "GET")
             {
-                // With three segments the key is parts[2] and sw is true; with two it is parts[1]
-                // and sw is false. What sw changes is decided inside ValueStores.
+                // With three segments the key is parts[2] and flash is true; with two it is parts[1]
+                // and flash is false. What flash changes is decided inside ValueStores.
                 if (parts.Length == 3)
                 {
                     GetStoreProcess(control, config, ref vstore, parts[2], ref context, true);
@@ -54,7 +54,7 @@ namespace PetitGateHttpw
         /// The body is read as JSON into StoreParam using the simple dictionary format, so vals
         /// maps straight to a JSON object. A false return from StoreValue is reported as 409.
         /// </summary>
-        private static void PostStoreProcess(WCFClient control, Config config, ref ValueStores vstore, ref HttpListenerContext context, bool sw = false)
+        private static void PostStoreProcess(WCFClient control, Config config, ref ValueStores vstore, ref HttpListenerContext context, bool newdeclare = false)
         {
             try
             {
@@ -68,7 +68,7 @@ namespace PetitGateHttpw
                     // next line then throws into the 500 path.
                     param = serializer.ReadObject(stream) as StoreParam;
                 }
-                if (vstore.StoreValue(param.name, param.vals, sw))
+                if (vstore.StoreValue(param.name, param.vals, newdeclare))
                 {
                     ResponseCreator.MakeMessage(200, string.Format(@"key-value pair name {0} was stored.", param.name), ref context);
                 }
@@ -85,7 +85,7 @@ namespace PetitGateHttpw
             }
         }
 
-        private static void GetStoreProcess(WCFClient control, Config config, ref ValueStores vstore, string keyname, ref HttpListenerContext context, bool sw = false)
+        private static void GetStoreProcess(WCFClient control, Config config, ref ValueStores vstore, string keyname, ref HttpListenerContext context, bool flash = false)
         {
             // Status and content type are set first for the success path; MakeMessage overwrites
             // both when the key is missing.
@@ -96,7 +96,7 @@ namespace PetitGateHttpw
                 StoreParam result = new StoreParam();
                 var serializer = new DataContractJsonSerializer(typeof(StoreParam));
                 result.name = keyname;
-                result.vals = vstore.ReadValue(keyname, sw);
+                result.vals = vstore.ReadValue(keyname, flash);
                 // A null from ReadValue means the key is absent and is reported as 404 rather than
                 // as an empty object.
                 if (result.vals == null)

@@ -105,18 +105,18 @@ namespace PetitGateHttpw
                 {
                     writeSize = 64 * 1024;
                 }
-                long MaxLength = 0;
+                long FullBuffers = 0;
                 // Unlike the range code, here the remainder is fileSize minus the full buffers
-                // without +1. A file exactly 2 MiB long gives MaxLength 1 and MateLength 0, and
+                // without +1. A file exactly 2 MiB long gives FullBuffers 1 and RestLength 0, and
                 // the final read returns 0 and writes nothing.
-                MaxLength = (int)(fileSize / writeSize);
-                int MateLength = (int)(fileSize - MaxLength * writeSize);
+                FullBuffers = (int)(fileSize / writeSize);
+                int RestLength = (int)(fileSize - FullBuffers * writeSize);
                 byte[] buf = new byte[writeSize];
                 int out_len = 0;
                 long out_total = 0;
                 try
                 {
-                    for (int i = 0; i < MaxLength; i++)
+                    for (int i = 0; i < FullBuffers; i++)
                     {
                         out_len = fileStream.Read(buf, 0, buf.Length);
                         context.Response.OutputStream.Write(buf, 0, out_len);
@@ -126,7 +126,7 @@ namespace PetitGateHttpw
                             context.Response.OutputStream.Flush();
                         }
                     }
-                    out_len = fileStream.Read(buf, 0, MateLength);
+                    out_len = fileStream.Read(buf, 0, RestLength);
                     if(out_len != 0)
                     {
                         context.Response.OutputStream.Write(buf, 0, out_len);

@@ -10,7 +10,7 @@ namespace PetitGateHttpw.Services
         static Dictionary<string, QueueWrapper> ServiceQueue;
         public QueueContextProcess() { }
 
-        public static void ProcessStore(WCFClient control, Config config, string[] parts, ref HttpListenerContext context)
+        public static void ProcessQueue(WCFClient control, Config config, string[] parts, ref HttpListenerContext context)
         {
             if(context.Request.HttpMethod != "GET" && context.Request.HttpMethod != "POST")
             {
