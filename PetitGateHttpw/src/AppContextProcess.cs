@@ -66,8 +66,7 @@ namespace PetitGateHttpw
             try
             {
                 FileInfo fileInfo = new FileInfo(path);
-                FileStream fileStream = null;
-                fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
+                FileStream fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 context.Response.ContentType = config.MimeTypes[Path.GetExtension(contentName)];
 
@@ -178,7 +177,7 @@ namespace PetitGateHttpw
                     writeSize = 64 * 1024;
                 }
                 byte[] buf = new byte[writeSize];
-                long FullBuffers = (int)((f_to - f_from) / writeSize);
+                long FullBuffers = (f_to - f_from) / writeSize;
                 // Same split as in ResponseCreator: full buffers first, then the inclusive
                 // remainder. For span 0 to 4194303 with a 64 KiB buffer: FullBuffers = 63 and
                 // RestLength = 65536.

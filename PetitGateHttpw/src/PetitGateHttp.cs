@@ -65,7 +65,7 @@ namespace PetitGateHttpw
 
                 if (!Cfg.IsAuthSafe())
                 {
-                    throw new Exception(string.Format("user not found in configuration."));
+                    throw new Exception("user not found in configuration.");
                 }
 
                 Dictionary<int, string> avatorList = Control.AvatorList();
@@ -119,7 +119,6 @@ namespace PetitGateHttpw
             try { context = listener.EndGetContext(result); }
             catch (Exception) when (!listener.IsListening) { return; }
             System.Net.HttpListenerRequest request = context.Request;
-            System.Net.HttpListenerResponse response = context.Response;
 
             string xFwdMsg = "";
 
@@ -241,15 +240,14 @@ namespace PetitGateHttpw
         private string MakeAccessHost(ref Dictionary<String, DateTime> XForwarded, ref System.Net.HttpListenerContext context)
         {
             string ipAddr = "";
-            System.Net.HttpListenerResponse response = context.Response;
             System.Net.HttpListenerRequest request = context.Request;
             
             if (request.Headers["Forwarded"] != null)
             {
-                ipAddr = request.Headers["Forwarded"].ToString();
+                ipAddr = request.Headers["Forwarded"];
             }else if (request.Headers["X-Forwarded-For"] != null)
             {
-                ipAddr = request.Headers["X-Forwarded-For"].ToString();
+                ipAddr = request.Headers["X-Forwarded-For"];
             }
             else
             {

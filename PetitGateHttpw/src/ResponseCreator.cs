@@ -305,7 +305,7 @@ namespace PetitGateHttpw
             // FullBuffers counts the full buffers that come before the final partial read, and
             // RestLength is the rest. For f_from 0, f_to 99 and a 64 KiB buffer: FullBuffers = 99 /
             // 65536 = 0 and RestLength = 99 - 0 + 1 = 100.
-            long FullBuffers = (int)((f_to - f_from) / writeSize);
+            long FullBuffers = (f_to - f_from) / writeSize;
             // The +1 turns the inclusive difference back into a byte count. When the span is an
             // exact multiple of writeSize, one buffer is carried by RestLength and never by the
             // loop.
@@ -494,7 +494,7 @@ namespace PetitGateHttpw
                 writeSize = 64 * 1024;
             }
             byte[] buf = new byte[writeSize];
-            long FullBuffers = (int)((f_to - f_from) / writeSize);
+            long FullBuffers = (f_to - f_from) / writeSize;
             int RestLength = (int)(((f_to - f_from) - (FullBuffers * writeSize)) + 1);
             try
             {
@@ -679,7 +679,7 @@ namespace PetitGateHttpw
                 writeSize = 64 * 1024;
             }
             byte[] buf = new byte[writeSize];
-            long FullBuffers = (int)((f_to - f_from) / writeSize);
+            long FullBuffers = (f_to - f_from) / writeSize;
             int RestLength = (int)(((f_to - f_from) - (FullBuffers * writeSize)) + 1);
             try
             {

@@ -105,11 +105,10 @@ namespace PetitGateHttpw
                 {
                     writeSize = 64 * 1024;
                 }
-                long FullBuffers = 0;
                 // Unlike the range code, here the remainder is fileSize minus the full buffers
                 // without +1. A file exactly 2 MiB long gives FullBuffers 1 and RestLength 0, and
                 // the final read returns 0 and writes nothing.
-                FullBuffers = (int)(fileSize / writeSize);
+                long FullBuffers = fileSize / writeSize;
                 int RestLength = (int)(fileSize - FullBuffers * writeSize);
                 byte[] buf = new byte[writeSize];
                 int out_len = 0;

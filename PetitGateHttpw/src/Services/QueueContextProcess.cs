@@ -70,9 +70,8 @@ namespace PetitGateHttpw.Services
             context.Response.ContentType = "application/json";
             try
             {
-                QueueParam result = new QueueParam();
                 DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(QueueParam));
-                result = ServiceQueue[queuename].ReadQueue() as QueueParam;
+                QueueParam result = ServiceQueue[queuename].ReadQueue();
                 ser.WriteObject(context.Response.OutputStream, result);
                 context.Response.Close();
             }
